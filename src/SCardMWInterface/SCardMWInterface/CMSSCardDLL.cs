@@ -898,7 +898,7 @@ namespace SCardMWInterface
                     logFilePath = _legacyLogFilePath;
                 }
 
-                returnCode = onCPPGetGARRADEXCertDetails(readerName, searchDN, out subj, out data, logFilePath);
+                returnCode = onCPPGetNHSCertDetails(readerName, searchDN, out subj, out data, logFilePath);
 
                 if (returnCode != CommonReturnCode.OK)
                 {
@@ -1611,7 +1611,7 @@ namespace SCardMWInterface
 
                 for (int i = 0; i < 5; i++)
                 {
-                    returnCode = (CommonReturnCode)_ValidateSmartCardPinDelegate(readerName, CMSSCardDLLUserType.USER.ToStringValue(), pinNumber, ref retric, null);
+                    returnCode = (CommonReturnCode)_ValidateSmartCardPinDelegate(readerName, CMSSCardDLLUserType.USER.ToStringValue(), pinNumber, out retric, null);
 
                     if (returnCode == CommonReturnCode.CardIsBlocked ||
                         returnCode == CommonReturnCode.LogonFailed)
