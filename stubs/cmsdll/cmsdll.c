@@ -613,63 +613,43 @@ int ValidateSmartCardPin(const char *readerName, const char *userType, const cha
     return log_call(logFilePath, "ValidateSmartCardPin", result);
 }
 
-int ChangeSmartCardUserPin(const char *readerName, const char *currentPin, const char *newPin, const char *logFilePath)
+/* Checks the user or the admin PIN, then writes a new PIN; a user PIN written with the admin PIN unblocks the card. */
+static int set_pin(const char *readerName, int withAdminPin, const char *pin, const char *pinFile, const char *newPin)
 {
     char readerPath[4096];
     int result = reader_dir(readerName, readerPath, sizeof(readerPath));
 
     if (result == RC_OK)
     {
-        result = check_user_pin(readerPath, currentPin, NULL);
+        result = withAdminPin ? check_admin_pin(readerPath, pin) : check_user_pin(readerPath, pin, NULL);
     }
 
     if (result == RC_OK)
     {
-        result = write_file(readerPath, "userpin", newPin, strlen(newPin));
+        result = write_file(readerPath, pinFile, newPin, strlen(newPin));
     }
 
-    return log_call(logFilePath, "ChangeSmartCardUserPin", result);
-}
-
-int ChangeSmartCardAdminPin(const char *readerName, const char *currentPin, const char *newPin, const char *logFilePath)
-{
-    char readerPath[4096];
-    int result = reader_dir(readerName, readerPath, sizeof(readerPath));
-
-    if (result == RC_OK)
-    {
-        result = check_admin_pin(readerPath, currentPin);
-    }
-
-    if (result == RC_OK)
-    {
-        result = write_file(readerPath, "adminpin", newPin, strlen(newPin));
-    }
-
-    return log_call(logFilePath, "ChangeSmartCardAdminPin", result);
-}
-
-int UnblockSmartCardPin(const char *readerName, const char *adminPin, const char *unblockPin, const char *logFilePath)
-{
-    char readerPath[4096];
-    int result = reader_dir(readerName, readerPath, sizeof(readerPath));
-
-    if (result == RC_OK)
-    {
-        result = check_admin_pin(readerPath, adminPin);
-    }
-
-    if (result == RC_OK)
-    {
-        result = write_file(readerPath, "userpin", unblockPin, strlen(unblockPin));
-    }
-
-    if (result == RC_OK)
+    if ((result == RC_OK) && withAdminPin && (strcmp(pinFile, "userpin") == 0))
     {
         result = write_int(readerPath, "tries", MAX_TRIES);
     }
 
-    return log_call(logFilePath, "UnblockSmartCardPin", result);
+    return result;
+}
+
+int ChangeSmartCardUserPin(const char *readerName, const char *currentPin, const char *newPin, const char *logFilePath)
+{
+    return log_call(logFilePath, "ChangeSmartCardUserPin", set_pin(readerName, 0, currentPin, "userpin", newPin));
+}
+
+int ChangeSmartCardAdminPin(const char *readerName, const char *currentPin, const char *newPin, const char *logFilePath)
+{
+    return log_call(logFilePath, "ChangeSmartCardAdminPin", set_pin(readerName, 1, currentPin, "adminpin", newPin));
+}
+
+int UnblockSmartCardPin(const char *readerName, const char *adminPin, const char *unblockPin, const char *logFilePath)
+{
+    return log_call(logFilePath, "UnblockSmartCardPin", set_pin(readerName, 1, adminPin, "userpin", unblockPin));
 }
 
 /* Finds the reader's folder, checks the user PIN and gives the key container's folder, creating it when asked. */
