@@ -12,7 +12,6 @@ namespace HSCryptoAPI
     [Flags]
     public enum CryptoCardContentFlags : uint
     {
-        CCF_NONE = 0x0000,
         /// <summary> Only the key container names are read. </summary>
         CCF_SKIP_CERT_LOAD = 0x0001,
         /// <summary> The DER of each certificate is kept in certificateData. </summary>
