@@ -40,6 +40,7 @@ namespace SCardMWInterface.Tests
         public void InitializeProcessor_LoadsAndUnloadsTheMiddleware()
         {
             Assert.True(_processor.IsInitialized);
+            Assert.Equal(CommonReturnCode.LibLoaded, _processor.InitializeProcessor(null));
             Assert.Equal("CMSSCardDLL64", ((CMSSCardDLLMW)_processor).ActiveLibrary);
             Assert.Equal(CommonReturnCode.OK, _processor.UninitializeProcessor());
             Assert.False(_processor.IsInitialized);

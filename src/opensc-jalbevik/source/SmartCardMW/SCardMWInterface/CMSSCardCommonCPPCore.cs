@@ -69,6 +69,7 @@ namespace SCardMWInterface
         public virtual CommonReturnCode LoadLibrary()
         {
             CommonReturnCode returnCode = CommonReturnCode.Success;
+            bool loadedByThisCall = false;
 
             lock (_guard)
             {
@@ -110,6 +111,7 @@ namespace SCardMWInterface
                         else
                         {
                             _libraryLoaded = true;
+                            loadedByThisCall = true;
                             _activeDLLName = dllName;
 
                             returnCode = OnMapDLLMethods();
@@ -130,8 +132,8 @@ namespace SCardMWInterface
                 {
                     String logError = String.Empty;
 
-                    //if the library was already loaded, unload it.
-                    if (_libraryLoaded == true)
+                    //if the library was loaded by this call, unload it.
+                    if (loadedByThisCall == true)
                     {
                         UnloadLibrary();
                     }
