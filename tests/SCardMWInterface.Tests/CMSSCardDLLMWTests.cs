@@ -178,6 +178,7 @@ namespace SCardMWInterface.Tests
             X509Certificate2 first = _card.AddContainer("first", "CN=First");
             X509Certificate2 second = _card.AddContainer("second", "CN=Second");
             Directory.CreateDirectory(Path.Combine(_card.ReaderPath, "keyless"));
+            Directory.CreateDirectory(Path.Combine(_card.ReaderPath, "unsigned"));
 
             Assert.Equal(CommonReturnCode.OK, _processor.GetAllCertificates(_card.ReaderName, VirtualCard.UserPin, out List<byte[]> rawCertificates));
             Assert.Equal(new[] { first.RawData, second.RawData }, rawCertificates);

@@ -1388,6 +1388,7 @@ namespace SCardMWInterface
                 }
                 else
                 {
+                    returnCode = CommonReturnCode.OK;
                     certificates = certs;
                 }
             }
@@ -1499,6 +1500,7 @@ namespace SCardMWInterface
                 }
                 else
                 {
+                    returnCode = CommonReturnCode.OK;
                     certificates = certs;
                 }
             }
