@@ -195,10 +195,10 @@ namespace SCardMWInterface
                 {
                     String logError = String.Empty;
 
-                    //if the library was already loaded, unload it.
+                    //if the library could not be freed, still unmap its exports, as it is marked unloaded below.
                     if (_libraryLoaded == true)
                     {
-                        UnloadLibrary();
+                        OnUnMapDLLMethods();
                     }
 
                     if (ex.GetType() == typeof(CommonException))
