@@ -2030,6 +2030,13 @@ namespace SCardMWInterface
 
                     LogManager.GetCurrentClassLogger()?.Error(logError);
                 }
+                finally
+                {
+                    if ((_FreeHSKEYCONTINFOArrayDelegate != null) && (keyContInfoListPtr != IntPtr.Zero))
+                    {//free all unmanaged heap that we used
+                        _FreeHSKEYCONTINFOArrayDelegate(ref keyContInfoListPtr);
+                    }
+                }
             }
             return returnCode;
         }
