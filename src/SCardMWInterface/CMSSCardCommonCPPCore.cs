@@ -488,7 +488,7 @@ namespace SCardMWInterface
             IntPtr versionPtr = IntPtr.Zero;
             uint versionLen = 0;///true length of data
 
-            String secureArea = String.Empty;
+            String outVersionNo = String.Empty;
 
             lock (_guard)
             {
@@ -529,13 +529,13 @@ namespace SCardMWInterface
                                                    commonReturnCode);
                     }
 
-                    secureArea = Marshal.PtrToStringAnsi(versionPtr);
-                    if (secureArea == null)
+                    outVersionNo = Marshal.PtrToStringAnsi(versionPtr);
+                    if (outVersionNo == null)
                     {
-                        secureArea = String.Empty;
+                        outVersionNo = String.Empty;
                     }
 
-                    versionNo = secureArea;
+                    versionNo = outVersionNo;
                 }
                 catch (Exception ex)
                 {
@@ -584,7 +584,7 @@ namespace SCardMWInterface
 
             int cppDLLRetCode = 0;
 
-            String secureArea = String.Empty;
+            String outATR = String.Empty;
 
             lock (_guard)
             {
@@ -624,12 +624,12 @@ namespace SCardMWInterface
                                                    CommonReturnCode.UnSpecified);
                     }
 
-                    secureArea = Marshal.PtrToStringAnsi(ATRPtr);
-                    if (secureArea == null)
+                    outATR = Marshal.PtrToStringAnsi(ATRPtr);
+                    if (outATR == null)
                     {
-                        secureArea = String.Empty;
+                        outATR = String.Empty;
                     }
-                    ATR = secureArea;
+                    ATR = outATR;
                 }
                 catch (Exception ex)
                 {
@@ -772,7 +772,7 @@ namespace SCardMWInterface
 
             int cppDLLRetCode = 0;
 
-            String secureArea = String.Empty;
+            String outCardSerialNo = String.Empty;
 
             lock (_guard)
             {
@@ -814,13 +814,13 @@ namespace SCardMWInterface
                     }
 
                     //convert output parameters to managed and assign...
-                    secureArea = Marshal.PtrToStringAnsi(cardSerialNoPtr);
-                    if (secureArea == null)
+                    outCardSerialNo = Marshal.PtrToStringAnsi(cardSerialNoPtr);
+                    if (outCardSerialNo == null)
                     {
-                        secureArea = String.Empty;
+                        outCardSerialNo = String.Empty;
                     }
 
-                    cardSerialNo = secureArea;
+                    cardSerialNo = outCardSerialNo;
                 }
                 catch (Exception ex)
                 {
@@ -877,7 +877,7 @@ namespace SCardMWInterface
             IntPtr csrPtr = IntPtr.Zero;
             uint csrLen = 0;///true length of data
 
-            String secureArea = String.Empty;
+            String outCSR = String.Empty;
 
             lock (_guard)
             {
@@ -947,13 +947,13 @@ namespace SCardMWInterface
                                                    commonReturnCode);
                     }
 
-                    secureArea = Marshal.PtrToStringAnsi(csrPtr);
-                    if (secureArea == null)
+                    outCSR = Marshal.PtrToStringAnsi(csrPtr);
+                    if (outCSR == null)
                     {
-                        secureArea = String.Empty;
+                        outCSR = String.Empty;
                     }
 
-                    CSR = secureArea;
+                    CSR = outCSR;
                 }
                 catch (Exception ex)
                 {
