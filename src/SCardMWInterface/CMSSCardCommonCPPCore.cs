@@ -2042,7 +2042,7 @@ namespace SCardMWInterface
         }
 
 
-        static protected CommonReturnCode IntPtrOfCPtrPtrToHSKEYCONTINFOArray(IntPtr managedPtr,
+        static protected CommonReturnCode IntPtrOfCPtrPtrToHSKEYCONTINFOArray(IntPtr keyContInfoListPtr,
                                                                               int ptrArraySize,
                                                                               out List<HSKEYCONTINFO> outKeyContInfos)
         {
@@ -2053,7 +2053,7 @@ namespace SCardMWInterface
             outKeyContInfos = null;
             try
             {
-                if (managedPtr == IntPtr.Zero)
+                if (keyContInfoListPtr == IntPtr.Zero)
                 {
                     throw new CommonException(SCardMWIntfRes.INTPTRINVALID,
                                               commonReturnCode);
@@ -2068,25 +2068,25 @@ namespace SCardMWInterface
                 {
                     if (Environment.Is64BitProcess)
                     {
-                        incrPtr = new IntPtr(managedPtr.ToInt64() + (loopIndex) * (Marshal.SizeOf(typeof(MarshalHSKEYCONTINFO))));
+                        incrPtr = new IntPtr(keyContInfoListPtr.ToInt64() + (loopIndex) * (Marshal.SizeOf(typeof(MarshalHSKEYCONTINFO))));
                     }
                     else
                     {
-                        incrPtr = new IntPtr(managedPtr.ToInt32() + (loopIndex) * (Marshal.SizeOf(typeof(MarshalHSKEYCONTINFO))));
+                        incrPtr = new IntPtr(keyContInfoListPtr.ToInt32() + (loopIndex) * (Marshal.SizeOf(typeof(MarshalHSKEYCONTINFO))));
                     }
 
                     try
                     {
-                        MarshalHSKEYCONTINFO marshalHSKEYCONTINFO = (MarshalHSKEYCONTINFO)Marshal.PtrToStructure(incrPtr, typeof(MarshalHSKEYCONTINFO));
-                        HSKEYCONTINFO hSKEYCONTINFO = default(HSKEYCONTINFO);
-                        hSKEYCONTINFO.containerName = Marshal.PtrToStringAnsi(marshalHSKEYCONTINFO.containerName);
-                        hSKEYCONTINFO.containerFlags = marshalHSKEYCONTINFO.containerFlags;
-                        hSKEYCONTINFO.appletID = marshalHSKEYCONTINFO.appletID;
+                        MarshalHSKEYCONTINFO marshalKeyContInfo = (MarshalHSKEYCONTINFO)Marshal.PtrToStructure(incrPtr, typeof(MarshalHSKEYCONTINFO));
+                        HSKEYCONTINFO keyContInfo = default(HSKEYCONTINFO);
+                        keyContInfo.containerName = Marshal.PtrToStringAnsi(marshalKeyContInfo.containerName);
+                        keyContInfo.containerFlags = marshalKeyContInfo.containerFlags;
+                        keyContInfo.appletID = marshalKeyContInfo.appletID;
                         if (outKeyContInfos == null)
                         {
                             outKeyContInfos = new List<HSKEYCONTINFO>();
                         }
-                        outKeyContInfos.Add(hSKEYCONTINFO);
+                        outKeyContInfos.Add(keyContInfo);
                     }
                     catch (Exception ex)
                     {
@@ -2097,7 +2097,7 @@ namespace SCardMWInterface
 
                     loopIndex += 1;
 
-                    if ((ptrArraySize > -1) && ((ulong)loopIndex == (ulong)ptrArraySize))
+                    if ((ptrArraySize > -1) && (loopIndex == ptrArraySize))
                     {
                         allDone = true;
                     }
