@@ -1097,9 +1097,9 @@ namespace SCardMWInterface
                                                   CommonReturnCode.InvalidArgs);
                     }
 
-                    if ((int)certType == 0)
+                    if (certType == CMSCertificateType.UNKNOWN)
                     {
-                        throw new CommonException(SCardMWIntfRes.CERTYPEINVALID,
+                        throw new CommonException(SCardMWIntfRes.CERTTYPEINVALID,
                                                   CommonReturnCode.InvalidArgs);
                     }
 

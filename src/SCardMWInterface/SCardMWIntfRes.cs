@@ -48,7 +48,6 @@ namespace SCardMWInterface
         public const string UNBLOCKPININVALID = "The unblock PIN is invalid";
         public const string USERTYPEINVALID = "The user type is invalid";
         public const string CERTTYPEINVALID = "The certificate type is invalid";
-        public const string CERTYPEINVALID = CERTTYPEINVALID;
         public const string CERTDATAINVALID = "The certificate data is invalid";
         public const string SEARCHDNINVALID = "The search distinguished name is invalid";
         public const string ATRSTRINGINVALID = "The ATR string is invalid";
