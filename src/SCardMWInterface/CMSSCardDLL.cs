@@ -105,9 +105,9 @@ namespace SCardMWInterface
             return (mode);
         }
 
-        public virtual CommonReturnCode GetActiveApplet(out IAppletInfo appletName, string logFilePath = null)
+        public virtual CommonReturnCode GetActiveApplet(out IAppletInfo appletInfo, string logFilePath = null)
         {
-            appletName = null;            
+            appletInfo = null;            
             return (CommonReturnCode.NotSupported);
         }
 
@@ -1594,7 +1594,7 @@ namespace SCardMWInterface
 
             try
             {
-                int retric = 0;
+                int retries = 0;
 
                 if (string.IsNullOrWhiteSpace(readerName))
                 {
@@ -1613,7 +1613,7 @@ namespace SCardMWInterface
 
                 for (int i = 0; i < 5; i++)
                 {
-                    returnCode = (CommonReturnCode)_ValidateSmartCardPinDelegate(readerName, CMSSCardDLLUserType.USER.ToStringValue(), pinNumber, out retric, null);
+                    returnCode = (CommonReturnCode)_ValidateSmartCardPinDelegate(readerName, CMSSCardDLLUserType.USER.ToStringValue(), pinNumber, out retries, null);
 
                     if (returnCode == CommonReturnCode.CardIsBlocked ||
                         returnCode == CommonReturnCode.LogonFailed)
