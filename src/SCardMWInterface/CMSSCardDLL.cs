@@ -1928,7 +1928,6 @@ namespace SCardMWInterface
         public virtual CardContentCMSValidity CheckSmartCardContentValidity(string readerName, out List<HSKEYCONTINFO> keyContInfoList, string logFilePath = null)
         {
             int returnCode = 0;
-            CommonReturnCode code = CommonReturnCode.OK;
             keyContInfoList = null;
 
             try
@@ -1963,10 +1962,7 @@ namespace SCardMWInterface
                 }
                 else
                 {
-                    if (code == CommonReturnCode.OK)
-                    {    
-                        returnCode = -((int)CommonReturnCode.InvalidOperation);
-                    }
+                    returnCode = -((int)CommonReturnCode.InvalidOperation);
 
                     msg = "Exception occurred - "+exception.Message+".";
                 }
