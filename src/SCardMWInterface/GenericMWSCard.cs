@@ -443,14 +443,14 @@ namespace SCardMWInterface
                     var certData = new byte[cont.certificateData.Length];
                     cont.certificateData.CopyTo(certData, 0);
 
-                    CertifcateContainer certish = new CertifcateContainer
+                    CertifcateContainer certificateContainer = new CertifcateContainer
                     {
                         containerName = cont.containerName,
                         X509Certificate = cont.certificate,
                         rawCertificateData = certData
                     };
 
-                    certificates.Add(certish);
+                    certificates.Add(certificateContainer);
                 }
             }
 
