@@ -1142,7 +1142,7 @@ namespace SCardMWInterface
                     if (commonReturnCode != CommonReturnCode.Success)
                     {
                         throw new CommonException(String.Format(SCardMWIntfRes.DLLMETHODFAILED, SCardMWIntfRes.DLLEXPORT_IMPORTCERTIFICATE),
-                                                  CommonReturnCode.UnSpecified);
+                                                  commonReturnCode);
                     }
                 }
                 catch (Exception ex)

@@ -144,6 +144,7 @@ namespace SCardMWInterface.Tests
             Assert.Equal(CommonReturnCode.OK, _processor.GetCertificateByKeyContainerName(_card.ReaderName, "found", out certData));
             Assert.Equal(found.RawData, certData);
 
+            Assert.Equal(CommonReturnCode.LogonFailed, _processor.ImportCertificate(_card.ReaderName, "named.cer", "named", "0000", CMSCertificateType.AT_KEYEXCHANGE, named.RawData));
             Assert.Equal(CommonReturnCode.Failed, _processor.ImportCertificate(_card.ReaderName, "no-keyspec", VirtualCard.UserPin, found.RawData));
             Assert.Equal(CommonReturnCode.KeyContainerNotFound, _processor.GetCertificateByKeyContainerName(_card.ReaderName, "no-keyspec", out certData));
         }
