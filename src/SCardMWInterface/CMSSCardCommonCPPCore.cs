@@ -2092,6 +2092,7 @@ namespace SCardMWInterface
                     {
                         string logError = "Exception occurred: " + ex.Message + ".";
                         LogManager.GetCurrentClassLogger()?.Error(logError);
+                        throw;
                     }
 
 
