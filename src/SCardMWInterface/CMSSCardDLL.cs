@@ -227,7 +227,7 @@ namespace SCardMWInterface
             }
             catch (Exception exception)
             {
-                versionNo = 1;
+                versionNo = -1;
                 string msg = string.Empty;
 
                 if (exception.GetType() == typeof(CommonException))

@@ -104,6 +104,8 @@ namespace SCardMWInterface.Tests
             Assert.Equal(CommonReturnCode.OK, _processor.GetFileVersion(path, out int versionNo));
             Assert.Equal(expected, versionNo);
             Assert.NotEqual(CommonReturnCode.OK, _processor.GetFileVersion(Path.Combine(_card.ReaderPath, "atr"), out version));
+            Assert.NotEqual(CommonReturnCode.OK, _processor.GetFileVersion(Path.Combine(_card.ReaderPath, "atr"), out versionNo));
+            Assert.Equal(-1, versionNo);
             Assert.NotEqual(CommonReturnCode.OK, _processor.GetFileVersion(Path.Combine(_card.ReaderPath, "absent"), out version));
         }
 
