@@ -248,7 +248,7 @@ namespace SCardMWInterface
                 retVal = CryptoAPI.GetCertificateByKeyContainer("\\\\.\\" + readerName + "\\" + keyContainerName, out rawCertBytes);
                 if (retVal == CommonReturnCode.OK)
                 {
-                    X509Certificate2 cert = new X509Certificate2(rawCertBytes);
+                    using X509Certificate2 cert = new X509Certificate2(rawCertBytes);
                     subjectDN = cert.Subject;
                 }
             }
