@@ -2014,7 +2014,7 @@ namespace SCardMWInterface
 
                     if (ex.GetType() == typeof(CommonException))
                     {
-                        returnCode = (int)(ex as CommonException).returnCode;
+                        returnCode = -(int)(ex as CommonException).returnCode;
 
                         logError = "Common Exception occurred - " + ex.Message;
                     }

@@ -291,6 +291,7 @@ namespace SCardMWInterface.Tests
             Assert.Equal(CardContentCMSValidity.CERTIFICATE_MISSING, validity);
             Assert.Equal(CommonReturnCode.EMAYBEINVALIDSC, CardContentValidityUtil.ErrorToCommonReturnCode(validity));
             Assert.Equal(KeyContainerInfoFlags.AT_KEYEXCHANGE, infos[1].containerFlags);
+            Assert.Equal((CardContentCMSValidity)(-(int)CommonReturnCode.Failed), _processor.CheckSmartCardContentValidity("No Such Reader", out infos));
         }
 
         [Fact]
